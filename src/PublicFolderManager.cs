@@ -112,9 +112,9 @@ namespace NetFluid.Caching
             {
                 if (c.Request.Url.StartsWith(folder.Uri))
                 {
-                    // The whole request URL, including the folder's Uri, is appended to the folder
-                    // path.
-                    var path = System.IO.Path.GetFullPath(folder.Path + c.Request.Url.Replace('/', System.IO.Path.DirectorySeparatorChar));
+                    // The part of the request URL past the folder's Uri is appended to the folder
+                    // path, as in AddFolder's immutable branch.
+                    var path = System.IO.Path.GetFullPath(folder.Path + System.IO.Path.DirectorySeparatorChar + c.Request.Url.Substring(folder.Uri.Length).Replace('/', System.IO.Path.DirectorySeparatorChar));
 
                     // The separator is appended so that a sibling folder sharing the prefix, such
                     // as "pub2" next to "pub", does not pass. GetFullPath has already collapsed
