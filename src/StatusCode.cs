@@ -1,0 +1,9 @@
+namespace NetFluid
+{
+    internal enum StatusCode
+    {
+        OK = 200,
+        NotModified = 304,
+        NotFound = 404
+    }
+}
