@@ -91,13 +91,13 @@ namespace NetFluid.Caching
                     c.SendHeaders();
 
                     // The write is asynchronous, so the context is closed only in the callback,
-                    // once all bytes are written.
+                    // once the write has ended, whether or not all bytes went out.
                     c.OutputStream.BeginWrite(cached, 0, cached.Length, x =>
                     {
                         try
                         {
-                            c.OutputStream.EndWrite(x);
-                            c.Close();
+                            try { c.OutputStream.EndWrite(x); }
+                            finally { c.Close(); }
                         }
                         catch (Exception)
                         {
@@ -123,10 +123,16 @@ namespace NetFluid.Caching
 
                     if (System.IO.File.Exists(path))
                     {
+                        // The file is opened before the headers are sent, so one that is gone by now
+                        // is answered as missing.
+                        FileStream fs;
+                        try { fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); }
+                        catch (IOException) { continue; }
+
                         c.Response.ContentType = MimeTypes.GetType(c.Request.Url);
                         c.SendHeaders();
 
-                        using (var fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                        using (fs)
                         {
                             fs.CopyTo(c.OutputStream);
                         }

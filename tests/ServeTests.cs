@@ -57,6 +57,11 @@ namespace NetFluid.Tests
             Assert.Equal("text/css", css.Content.Headers.ContentType.MediaType);
             Assert.Equal("application/octet-stream", Get("/static/data.bin").Content.Headers.ContentType.MediaType);
             Assert.Equal(HttpStatusCode.NotFound, Get("/static/css/none.css").StatusCode);
+            // A link whose file is gone passes File.Exists: it is 404, and no empty file is made.
+            File.CreateSymbolicLink(Path.Combine(root, "pub", "gone.css"), Path.Combine(root, "gone.css"));
+            Assert.Equal(HttpStatusCode.NotFound, Get("/static/gone.css").StatusCode);
+            Assert.False(File.Exists(Path.Combine(root, "gone.css")));
+
         }
 
         [Fact]
