@@ -20,9 +20,17 @@ namespace NetFluid
             while (true)
             {
                 var c = new Context(listener.GetContext());
-                if (PublicFolderManager.IsPublic(c.Request.Url) && PublicFolderManager.Serve(c)) continue;
-                c.Response.StatusCode = StatusCode.NotFound;
-                c.Close();
+                try
+                {
+                    if (PublicFolderManager.IsPublic(c.Request.Url) && PublicFolderManager.Serve(c)) continue;
+                    c.Response.StatusCode = StatusCode.NotFound;
+                    c.Close();
+                }
+                catch (HttpListenerException)
+                {
+                    // The client went away while its answer was written; the next one is served.
+                    c.Close();
+                }
             }
         }
     }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -62,6 +63,14 @@ namespace NetFluid.Tests
             Assert.Equal(HttpStatusCode.NotFound, Get("/static/gone.css").StatusCode);
             Assert.False(File.Exists(Path.Combine(root, "gone.css")));
 
+            // A client that leaves in the middle of a file does not stop the server.
+            File.WriteAllBytes(Path.Combine(root, "pub", "big.bin"), new byte[64 << 20]);
+            using (var tcp = new TcpClient("localhost", client.BaseAddress.Port))
+            {
+                tcp.GetStream().Write(Encoding.ASCII.GetBytes("GET /static/big.bin HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+                tcp.GetStream().ReadExactly(new byte[1000]);
+            }
+            Assert.Equal(HttpStatusCode.OK, Get("/static/css/a.css").StatusCode);
         }
 
         [Fact]
