@@ -48,14 +48,13 @@ namespace NetFluid.Caching
 
             if (!immutable) return;
             
-            var fullpath = Path.GetFullPath(path);
             // For example, uri "/static" with file "pub\css\a.css" gives the key
             // "/static/css/a.css".
             var baseuri = uri.EndsWith('/') ? uri : uri + "/";
 
-            foreach (var item in Directory.GetFiles(fullpath, "*.*", SearchOption.AllDirectories))
+            foreach (var item in Directory.GetFiles(path, "*.*", SearchOption.AllDirectories))
             {
-                var fileuri = item.Substring(fullpath.Length).Replace(Path.DirectorySeparatorChar, '/');
+                var fileuri = item.Substring(path.Length).Replace(Path.DirectorySeparatorChar, '/');
                 // The substring keeps the separator that followed the folder path, and it is
                 // dropped here so the key has no "//".
                 if (fileuri[0] == '/') fileuri = fileuri.Substring(1);
